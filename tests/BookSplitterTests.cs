@@ -46,9 +46,10 @@ namespace BookSplitter.Tests
                 if (ok.Length > 0)
                     Xdotool("key --window " + ok + " Return");
             }
-            if (!process.HasExited)
+            bool ended = process.HasExited;
+            if (!ended)
                 process.Kill();
-            Assert.True(process.WaitForExit(5000), "BookSplitter did not end");
+            Assert.True(ended, "BookSplitter did not end after its message box was answered");
             run.ExitCode = process.ExitCode;
             var lines = trace.Result.Split('\n');
             foreach (var line in lines)
