@@ -64,9 +64,10 @@ namespace BookSplitter
                     if (firstName.Length == 0 && lastName.Length == 0)
                         lastName = Regex.Match(data, "(?<=<author>).*?(?=</)", RegexOptions.IgnoreCase).Value.Trim();
                     string bookTitle = Regex.Match(data, "(?<=<(book-title|title)>).*?(?=</)", RegexOptions.IgnoreCase).Value.Trim();
-                    // Only the title is stripped of characters that are illegal in paths.
+                    // The title, and then the whole name with the author, are stripped of
+                    // characters that are illegal in paths.
                     bookTitle = Regex.Replace(bookTitle, @"[\\/:*?""<>|]", string.Empty).Trim();
-                    directoryName = string.Format("{0} {1} - {2}", lastName, firstName, bookTitle);
+                    directoryName = Regex.Replace(string.Format("{0} {1} - {2}", lastName, firstName, bookTitle), @"[\\/:*?""<>|]", string.Empty);
                     // The greedy match runs from the first body to the last closing body tag, so
                     // any further bodies are kept too.
                     data = Regex.Match(data, "(?<=<body.*?>).*(?=</body>)", RegexOptions.Singleline | RegexOptions.IgnoreCase).Value;
@@ -78,13 +79,14 @@ namespace BookSplitter
                     // blank-line gap.
                     data = Regex.Replace(data, @"\s{2,}", "\r\n\r\n", RegexOptions.Singleline).Trim();
                 }
-                if (!Directory.Exists(directoryName))
-                    Directory.CreateDirectory(directoryName);
+                if (!Directory.Exists(Path.Combine(Application.StartupPath, directoryName)))
+                    Directory.CreateDirectory(Path.Combine(Application.StartupPath, directoryName));
                 // Any line of one or two words counts as a heading. The leading \s may span blank
                 // lines, hence the trims.
                 MatchCollection mc = Regex.Matches(data, @"^\s*(\w)+(\s+(\w)+)?\s*$", RegexOptions.IgnoreCase | RegexOptions.Multiline);
                 StringBuilder sb = new StringBuilder();
                 string title_sum = "";
+                int cut = 0;
                 int_count = 0;
                 // A cue plays only when there is more than one file and the percentage is below
                 // 100.
@@ -98,9 +100,12 @@ namespace BookSplitter
                 {
                     string title = mc[j].Value.Trim();
                     // The text before heading j belongs to heading j-1, and data keeps heading j
-                    // at its front.
-                    string content = data.Substring(0, data.IndexOf(title)).Trim();
-                    data = data.Substring(data.IndexOf(title));
+                    // at its front. Heading j is looked for from its own match on, as cut counts
+                    // what has been taken off data's front.
+                    int at = data.IndexOf(title, mc[j].Index - cut);
+                    string content = data.Substring(0, at).Trim();
+                    data = data.Substring(at);
+                    cut += at;
                     if (j == 0)
                         title = "Вступление";
                     else

@@ -23,14 +23,14 @@ namespace BookSplitter.Tests
             public List<string> Cues = new List<string>(), Messages = new List<string>();
         }
 
-        static Run Start(Action<string> writeBooks)
+        static Run Start(Action<string> writeBooks, bool fromAnotherFolder = false)
         {
             var run = new Run { Dir = Directory.CreateTempSubdirectory("books").FullName };
             File.Copy(Path.Combine(Root, "src/bin/Debug/net48/BookSplitter.exe"), Path.Combine(run.Dir, "BookSplitter.exe"));
             writeBooks(run.Dir);
-            var start = new ProcessStartInfo("mono", "-O=-aot --trace=M:System.Resources.ResourceManager:GetStream,M:System.Windows.Forms.MessageBox:Show BookSplitter.exe")
+            var start = new ProcessStartInfo("mono", "-O=-aot --trace=M:System.Resources.ResourceManager:GetStream,M:System.Windows.Forms.MessageBox:Show " + Path.Combine(run.Dir, "BookSplitter.exe"))
             {
-                WorkingDirectory = run.Dir,
+                WorkingDirectory = fromAnotherFolder ? Directory.CreateTempSubdirectory("cwd").FullName : run.Dir,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
             };
@@ -91,7 +91,7 @@ namespace BookSplitter.Tests
         public void TxtBookIsSplitIntoNumberedChaptersWithoutProgressCue()
         {
             var run = Start(dir => File.WriteAllText(Path.Combine(dir, "Книга.txt"),
-                Section("Пролог долгий очень", 12) + Section("Глава 1", 10) + Section("Глава 2", 9) + Section("Глава 3", 12) + Section("Эпилог", 2)));
+                Section("Пролог долгий очень", 12) + Section("Глава 1", 10) + Section("Глава 2", 9) + Section("Глава 3", 12) + "Скоро Эпилог книги.\n" + Section("Эпилог", 2)));
 
             Assert.Equal(new[] { "0. Вступление.txt", "1. Глава 1.txt", "2. Глава 2.txt", "3. Эпилог.txt" },
                 Directory.GetFiles(Path.Combine(run.Dir, "Книга")).Select(Path.GetFileName).OrderBy(f => f));
@@ -99,6 +99,7 @@ namespace BookSplitter.Tests
             string joined = Chapter(run, "Книга", "2. Глава 2.txt");
             Assert.Contains("Это строка номер 9 в части Глава 2.", joined);
             Assert.Contains("Это строка номер 12 в части Глава 3.", joined);
+            Assert.Contains("Скоро Эпилог книги.", joined);
             Assert.EndsWith("Это строка номер 2 в части Эпилог.", Chapter(run, "Книга", "3. Эпилог.txt"));
             Assert.Equal(new[] { "start", "finish" }, run.Cues);
             Assert.Equal(new[] { "Finish!" }, run.Messages);
@@ -137,15 +138,16 @@ namespace BookSplitter.Tests
         }
 
         [Fact]
-        public void ThreeBooksPlayStartThirtySixtyNinetyFinish()
+        public void ThreeBooksStartedFromAnotherFolderPlayStartThirtySixtyNinetyFinish()
         {
             var run = Start(dir =>
             {
                 foreach (var name in new[] { "a", "b", "c" })
                     File.WriteAllText(Path.Combine(dir, name + ".txt"), Section("Глава", 1));
-            });
+            }, fromAnotherFolder: true);
 
             Assert.Equal(new[] { "start", "30", "60", "90", "finish" }, run.Cues);
+            Assert.All(new[] { "a", "b", "c" }, book => Assert.StartsWith("Глава", Chapter(run, book, "1. Глава.txt")));
         }
 
         [Fact]
