@@ -56,7 +56,7 @@ namespace BookSplitter
                     // A first read finds the declared encoding. Without a declaration ending in "?
                     // this is empty, and UTF-8 is used.
                     string encoding = Regex.Match(data, "(?<=encoding=\").*?(?=\"\\?)", RegexOptions.IgnoreCase).Value.Trim();
-                    Encoding code = konvert(encoding);
+                    Encoding code = getEncoding(encoding);
                     data = "";
                     data = File.ReadAllText(files[i],code);
                     string firstName = Regex.Match(data, "(?<=<first-name>).*?(?=</)", RegexOptions.IgnoreCase).Value.Trim();
@@ -155,29 +155,29 @@ namespace BookSplitter
         /// <summary>
         /// Unknown or empty names fall back to UTF-8 rather than failing.
         /// </summary>
-        private Encoding konvert(string kodierung)
+        private Encoding getEncoding(string name)
         {
-            Encoding kodierung_system = Encoding.UTF8;
-            kodierung = kodierung.ToLower();
-            switch (kodierung)
+            Encoding encoding = Encoding.UTF8;
+            name = name.ToLower();
+            switch (name)
             {
                 case "dos-866":
-                    kodierung_system = Encoding.GetEncoding(866);
+                    encoding = Encoding.GetEncoding(866);
                     break;
                 case "windows-1251":
-                    kodierung_system = Encoding.GetEncoding(1251);
+                    encoding = Encoding.GetEncoding(1251);
                     break;
                 case "koi8-r":
-                    kodierung_system = Encoding.GetEncoding("KOI8-R");
+                    encoding = Encoding.GetEncoding("KOI8-R");
                     break;
                 case "utf-8":
-                    kodierung_system = Encoding.UTF8;
+                    encoding = Encoding.UTF8;
                     break;
                 case "iso-8859-5":
-                    kodierung_system = Encoding.GetEncoding("ISO-8859-5");
+                    encoding = Encoding.GetEncoding("ISO-8859-5");
                     break;
             }
-            return kodierung_system;
+            return encoding;
         }
     }
 }
