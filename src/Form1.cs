@@ -40,11 +40,11 @@ namespace BookSplitter
             // Sets how often a progress cue plays. With 25 files, 2.5 rounds up to a cue every 3rd
             // file, named 10, 20 and so on. With 3 files the factor is 3, so a cue plays on every
             // file, named 30, 60 and 90.
-            double dos_count = Math.Round(files.Length / 10.0, 1), dos_step;
-            int int_count, dos_factor;
-            dos_factor = dos_count < 1 ? (int)(1 / dos_count) : 1;
-            dos_count = dos_count < 1 ? 1 : (int)Math.Ceiling(dos_count);
-            dos_step = dos_count;
+            double cueFile = Math.Round(files.Length / 10.0, 1), cueStep;
+            int chapterNumber, cueFactor;
+            cueFactor = cueFile < 1 ? (int)(1 / cueFile) : 1;
+            cueFile = cueFile < 1 ? 1 : (int)Math.Ceiling(cueFile);
+            cueStep = cueFile;
             SoundPlayer player = new SoundPlayer();
             player.Stream = Properties.Resources.ResourceManager.GetStream("start");
             player.PlaySync();
@@ -87,14 +87,14 @@ namespace BookSplitter
                 StringBuilder sb = new StringBuilder();
                 string title_sum = "";
                 int cut = 0;
-                int_count = 0;
+                chapterNumber = 0;
                 // A cue plays only when there is more than one file and the percentage is below
                 // 100.
-                if (files.Length > 1 && dos_count / dos_step * dos_factor * 10 < 100 && dos_count == i + 1)
+                if (files.Length > 1 && cueFile / cueStep * cueFactor * 10 < 100 && cueFile == i + 1)
                 {
-                    player.Stream = Properties.Resources.ResourceManager.GetStream((dos_count / dos_step * dos_factor * 10).ToString());
+                    player.Stream = Properties.Resources.ResourceManager.GetStream((cueFile / cueStep * cueFactor * 10).ToString());
                     player.PlaySync();
-                    dos_count += dos_step;
+                    cueFile += cueStep;
                 }
                 for (int j = 0; j < mc.Count; j++)
                 {
@@ -132,7 +132,7 @@ namespace BookSplitter
                         foreach (char ch in invalids)
                             title = title.Replace(ch, ' ').Trim();
                         // Numbering starts at 0 for each book.
-                        title = string.Format(@"{0}\{1}\{2}. {3}.txt", Application.StartupPath, directoryName, int_count++, title);
+                        title = string.Format(@"{0}\{1}\{2}. {3}.txt", Application.StartupPath, directoryName, chapterNumber++, title);
                         if (File.Exists(title))
                             File.Delete(title);
                         File.WriteAllText(title, content);
@@ -145,7 +145,7 @@ namespace BookSplitter
                     string lastTitle = mc[mc.Count - 1].Value.Trim();
                     foreach (char ch in Path.GetInvalidFileNameChars())
                         lastTitle = lastTitle.Replace(ch, ' ').Trim();
-                    File.WriteAllText(string.Format(@"{0}\{1}\{2}. {3}.txt", Application.StartupPath, directoryName, int_count++, lastTitle), data.Trim());
+                    File.WriteAllText(string.Format(@"{0}\{1}\{2}. {3}.txt", Application.StartupPath, directoryName, chapterNumber++, lastTitle), data.Trim());
                 }
             }
             player.Stream = Properties.Resources.ResourceManager.GetStream("finish");
