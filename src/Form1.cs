@@ -43,7 +43,7 @@ namespace BookSplitter
             double cueFile = Math.Round(files.Length / 10.0, 1), cueStep;
             int chapterNumber, cueFactor;
             cueFactor = cueFile < 1 ? (int)(1 / cueFile) : 1;
-            cueFile = cueFile < 1 ? 1 : (int)Math.Ceiling(cueFile);
+            cueFile = cueFile < 1 ? 1 : Math.Ceiling(cueFile);
             cueStep = cueFile;
             SoundPlayer player = new SoundPlayer();
             player.Stream = Properties.Resources.ResourceManager.GetStream("start");
@@ -56,9 +56,7 @@ namespace BookSplitter
                     // A first read finds the declared encoding. Without a declaration ending in "?
                     // this is empty, and UTF-8 is used.
                     string encoding = Regex.Match(data, "(?<=encoding=\").*?(?=\"\\?)", RegexOptions.IgnoreCase).Value.Trim();
-                    Encoding code = getEncoding(encoding);
-                    data = "";
-                    data = File.ReadAllText(files[i],code);
+                    data = File.ReadAllText(files[i], getEncoding(encoding));
                     string firstName = Regex.Match(data, "(?<=<first-name>).*?(?=</)", RegexOptions.IgnoreCase).Value.Trim();
                     string lastName = Regex.Match(data, "(?<=<last-name>).*?(?=</)", RegexOptions.IgnoreCase).Value.Trim();
                     if (firstName.Length == 0 && lastName.Length == 0)
@@ -128,8 +126,7 @@ namespace BookSplitter
                             title = title_sum;
                         sb.Clear();
                         title_sum = "";
-                        char[] invalids = Path.GetInvalidFileNameChars();
-                        foreach (char ch in invalids)
+                        foreach (char ch in Path.GetInvalidFileNameChars())
                             title = title.Replace(ch, ' ').Trim();
                         // Numbering starts at 0 for each book.
                         title = string.Format(@"{0}\{1}\{2}. {3}.txt", Application.StartupPath, directoryName, chapterNumber++, title);
